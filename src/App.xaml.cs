@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace QualaVel;
+
+public partial class App : Application
+{
+}
