@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using FiniteSuite.Core;
@@ -551,4 +552,19 @@ public sealed class AccountingViewModel : ObservableObject
         try { var online = await _sync.IsOnlineAsync(); SyncStatus = online ? "Online" : "Offline"; }
         catch { SyncStatus = "Offline"; }
     }
+}
+
+public sealed record ImportOutcome(bool Ok, string Message, List<string> Errors);
+
+public sealed class EntryRowVM : ObservableObject
+{
+    /// <summary>
+    /// Changed fires only when Set reports a real change, and only for Ledger, Debit and Credit.
+    /// Narration edits never raise it.
+    /// </summary>
+    private string _ledger; public string Ledger { get => _ledger; set { if (Set(ref _ledger, value)) Changed?.Invoke(); } }
+    private double _debit;  public double Debit  { get => _debit;  set { if (Set(ref _debit, value)) Changed?.Invoke(); } }
+    private double _credit; public double Credit { get => _credit; set { if (Set(ref _credit, value)) Changed?.Invoke(); } }
+    private string _narration; public string Narration { get => _narration; set => Set(ref _narration, value); }
+    public event Action? Changed;
 }

@@ -1,4 +1,4 @@
-using MivoFen.Core;
+using FiniteSuite.Core;
 using System.Text.Json;
 
 namespace QualaVel.Offline;
@@ -164,7 +164,7 @@ public sealed class SyncEngine
                         name: Str(row, "name", sku),
                         category: Str(row, "category"),
                         price: DblOf(row, "price"),
-                        gstRate: row.TryGetProperty("gst_rate", out var g) && g.ValueKind == JsonValueKind.Number
+                        gst: row.TryGetProperty("gst_rate", out var g) && g.ValueKind == JsonValueKind.Number
                                  ? g.GetDouble() : 18.0,
                         stock: DblOf(row, "stock"));
                 }
