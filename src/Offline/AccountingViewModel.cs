@@ -463,6 +463,7 @@ public sealed class AccountingViewModel : ObservableObject
 
             if (draft.Lines.Count < 2) { Status = "Add at least two ledger lines (a debit and a credit)."; return; }
             _store.SaveVoucher(draft);
+            RefreshAll();
             Status = $"Saved {draft.VoucherType} voucher ({draft.Lines.Count} lines). Stored offline.";
 
             VoucherNo = "";
@@ -472,7 +473,6 @@ public sealed class AccountingViewModel : ObservableObject
             // ready for the next voucher.
             Lines.Clear();
             NewLine();
-            RefreshAll();
         }
         catch (Exception ex) { Status = ex.Message; }
     }
@@ -484,11 +484,11 @@ public sealed class AccountingViewModel : ObservableObject
             if (string.IsNullOrWhiteSpace(NewLedgerName)) { Status = "Ledger name is required."; return; }
             _store.UpsertLedger(NewLedgerName.Trim(), NewLedgerGroup, NewLedgerOpening,
                 NewLedgerOpeningType, NewLedgerGstin?.Trim() ?? "", "");
+            RefreshAll();
             Status = $"Ledger '{NewLedgerName}' saved offline.";
             NewLedgerName = "";
             NewLedgerOpening = 0;
             NewLedgerGstin = "";
-            RefreshAll();
         }
         catch (Exception ex) { Status = ex.Message; }
     }
