@@ -34,7 +34,7 @@ public sealed class SyncEngine
         try
         {
             // 1) Master data first — vouchers reference ledger names.
-            foreach (var (lid, name, group, ntype) in _store.UnsyncedGroups())
+            foreach (var (lid, name, ntype, group) in _store.UnsyncedGroups())
             {
                 try
                 {
