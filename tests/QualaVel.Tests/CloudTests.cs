@@ -74,16 +74,8 @@ public sealed class CloudTests(CloudStubHost cloud) : TempCompanyData, IClassFix
         File.WriteAllText(xml, "<ENVELOPE><TALLYMESSAGE><GROUP NAME=\"Retail Debtors\"><PARENT>Sundry Debtors</PARENT></GROUP></TALLYMESSAGE></ENVELOPE>");
         vm.ImportTallyXml(xml);
         File.Delete(xml);
-        vm.NewLedgerName = "Acme Traders";
-        vm.NewLedgerGroup = "Retail Debtors";
-        vm.NewLedgerOpening = 2500;
-        vm.SaveLedgerCommand.Execute(null);
-        vm.Lines[0].Ledger = "Acme Traders";
-        vm.Lines[0].Debit = 800;
-        vm.AddLineCommand.Execute(null);
-        vm.Lines[1].Ledger = "Sales";
-        vm.Lines[1].Credit = 800;
-        vm.SaveVoucherCommand.Execute(null);
+        AddLedger(vm, "Acme Traders", "Retail Debtors", 2500);
+        EnterVoucher(vm, "Sales", DateTime.Today, ("Acme Traders", 800, 0), ("Sales", 0, 800));
         Assert.True(vm.Pending > 0);
 
         await vm.SyncNowAsync();

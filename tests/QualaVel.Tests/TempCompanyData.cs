@@ -36,6 +36,45 @@ public abstract class TempCompanyData : IDisposable
     /// </summary>
     protected static AccountingViewModel NewBooks(ApiClient? api = null) => new(api ?? UnreachableApi());
 
+    /// <summary>
+    /// Types entry lines into the voucher grid as a user does, a new row for each after the first.
+    /// </summary>
+    protected static void TypeLines(AccountingViewModel vm, params (string Ledger, double Debit, double Credit)[] lines)
+    {
+        foreach (var (ledger, debit, credit) in lines)
+        {
+            if (!string.IsNullOrEmpty(vm.Lines[^1].Ledger)) vm.AddLineCommand.Execute(null);
+            var row = vm.Lines[^1];
+            row.Ledger = ledger;
+            row.Debit = debit;
+            row.Credit = credit;
+        }
+    }
+
+    /// <summary>
+    /// Fills the voucher form and presses Save.
+    /// </summary>
+    protected static void EnterVoucher(AccountingViewModel vm, string type, DateTime date,
+        params (string Ledger, double Debit, double Credit)[] lines)
+    {
+        vm.VoucherType = type;
+        vm.VoucherDate = date;
+        TypeLines(vm, lines);
+        vm.SaveVoucherCommand.Execute(null);
+    }
+
+    /// <summary>
+    /// Fills the new-ledger form and presses Save.
+    /// </summary>
+    protected static void AddLedger(AccountingViewModel vm, string name, string group, double opening = 0, string openingType = "Dr")
+    {
+        vm.NewLedgerName = name;
+        vm.NewLedgerGroup = group;
+        vm.NewLedgerOpening = opening;
+        vm.NewLedgerOpeningType = openingType;
+        vm.SaveLedgerCommand.Execute(null);
+    }
+
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
