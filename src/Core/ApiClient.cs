@@ -15,11 +15,7 @@ public sealed class ApiClient
     private readonly HttpClient _http;
 
     public ApiClient(AppDescriptor app) =>
-        _http = new(new HttpClientHandler { CookieContainer = _cookies })
-        {
-            BaseAddress = new Uri(app.BaseUrl),
-            Timeout = TimeSpan.FromSeconds(30),
-        };
+        _http = new(new HttpClientHandler { CookieContainer = _cookies }) { BaseAddress = new Uri(app.BaseUrl) };
 
     public Task<JsonElement> GetJsonAsync(string path) => SendAsync(new(HttpMethod.Get, path));
 
