@@ -173,13 +173,14 @@ namespace CloudStub
                     total += amount + Math.Round(amount * (double)product["gst_rate"]! / 100, 2);
                     product["stock"] = (double)product["stock"]! - qty;
                 }
-                var receipt = new JsonObject { ["receipt_no"] = $"R-{_nextReceiptNo++:D4}", ["total"] = Math.Round(total, 2) };
+                var receiptNo = $"R-{_nextReceiptNo++:D4}";
+                total = Math.Round(total, 2);
                 var order = body.DeepClone().AsObject();
                 order["id"] = _nextId++;
-                order["receipt_no"] = receipt["receipt_no"]!.DeepClone();
-                order["total"] = receipt["total"]!.DeepClone();
+                order["receipt_no"] = receiptNo;
+                order["total"] = total;
                 Rows("pos_orders").Add(order);
-                return receipt;
+                return new() { ["receipt_no"] = receiptNo, ["total"] = total };
             }
         }
 

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using FiniteSuite.Core;
 using Microsoft.AspNetCore.Builder;
+using QualaVel.Offline;
 
 namespace QualaVel.Tests;
 
@@ -102,6 +103,29 @@ public sealed class CloudTests(CloudStubHost cloud) : TempCompanyData, IClassFix
         Assert.Equal("All receipts synced", vm.PosPendingText);
         Assert.Equal("Synced", vm.PosRecentRows[0].SyncLabel);
         Assert.Equal(14, vm.PosProductsList.Single(p => p.Sku == "MUG-01").Stock);
+    }
+
+    [Fact]
+    public async Task SyncKeepsWhatTheCloudRefusesQueued()
+    {
+        var api = new ApiClient(cloud.App);
+        var vm = NewBooks(api);
+        new LocalStore(new CompanyRegistry().ActiveDbPath).UpsertPosProduct("LOCAL-1", "Shop Bag", "Misc", 10, 5, 100);
+        vm.RefreshCommand.Execute(null);
+        vm.PosAddCommand.Execute(Assert.Single(vm.PosProductsList));
+        vm.PosChargeCommand.Execute(null);
+        var pending = vm.Pending;
+
+        await vm.SyncNowAsync();
+
+        Assert.Equal("Sync: Session expired — sign in to sync.", vm.Status);
+        Assert.Equal(pending, vm.Pending);
+
+        await SignIn(api);
+        await vm.SyncNowAsync();
+
+        Assert.Equal(0, vm.Pending);
+        Assert.Equal("1 receipt(s) awaiting sync", vm.PosPendingText);
     }
 
     [Fact]
