@@ -1,7 +1,6 @@
 using System.Text.Json;
 using FiniteSuite.Core;
 using Microsoft.AspNetCore.Builder;
-using QualaVel.Offline;
 
 namespace QualaVel.Tests;
 
@@ -71,10 +70,7 @@ public sealed class CloudTests(CloudStubHost cloud) : TempCompanyData, IClassFix
         var api = new ApiClient(cloud.App);
         await SignIn(api);
         var vm = NewBooks(api);
-        var xml = Path.Combine(Path.GetTempPath(), $"qualavel-{Guid.NewGuid():N}.xml");
-        File.WriteAllText(xml, "<ENVELOPE><TALLYMESSAGE><GROUP NAME=\"Retail Debtors\"><PARENT>Sundry Debtors</PARENT></GROUP></TALLYMESSAGE></ENVELOPE>");
-        vm.ImportTallyXml(xml);
-        File.Delete(xml);
+        ImportTally(vm, "<ENVELOPE><TALLYMESSAGE><GROUP NAME=\"Retail Debtors\"><PARENT>Sundry Debtors</PARENT></GROUP></TALLYMESSAGE></ENVELOPE>");
         AddLedger(vm, "Acme Traders", "Retail Debtors", 2500);
         EnterVoucher(vm, "Sales", DateTime.Today, ("Acme Traders", 800, 0), ("Sales", 0, 800));
         Assert.True(vm.Pending > 0);
@@ -110,7 +106,7 @@ public sealed class CloudTests(CloudStubHost cloud) : TempCompanyData, IClassFix
     {
         var api = new ApiClient(cloud.App);
         var vm = NewBooks(api);
-        new LocalStore(new CompanyRegistry().ActiveDbPath).UpsertPosProduct("LOCAL-1", "Shop Bag", "Misc", 10, 5, 100);
+        ActiveStore().UpsertPosProduct("LOCAL-1", "Shop Bag", "Misc", 10, 5, 100);
         vm.RefreshCommand.Execute(null);
         vm.PosAddCommand.Execute(Assert.Single(vm.PosProductsList));
         vm.PosChargeCommand.Execute(null);

@@ -10,7 +10,7 @@ public sealed class PosTests : TempCompanyData
     private static AccountingViewModel BooksWithProducts()
     {
         var vm = NewBooks();
-        var store = new LocalStore(new CompanyRegistry().ActiveDbPath);
+        var store = ActiveStore();
         store.UpsertPosProduct("TEA-250", "Assam Tea 250g", "Grocery", 120, 5, 40);
         store.UpsertPosProduct("MUG-01", "Ceramic Mug", "Kitchen", 250, 12, 15);
         vm.RefreshCommand.Execute(null);

@@ -1,5 +1,3 @@
-using QualaVel.Offline;
-
 namespace QualaVel.Tests;
 
 public sealed class TallyImportTests : TempCompanyData
@@ -31,21 +29,13 @@ public sealed class TallyImportTests : TempCompanyData
         </DATA></BODY></ENVELOPE>
         """;
 
-    private static ImportOutcome Import(AccountingViewModel vm, string xml)
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"qualavel-{Guid.NewGuid():N}.xml");
-        File.WriteAllText(path, xml);
-        try { return vm.ImportTallyXml(path); }
-        finally { File.Delete(path); }
-    }
-
     [Fact]
     public void ImportBringsGroupsLedgersAndVouchers()
     {
         var vm = NewBooks();
         AddLedger(vm, "Cash", "Cash-in-Hand", 500);
 
-        var outcome = Import(vm, Export);
+        var outcome = ImportTally(vm, Export);
 
         Assert.True(outcome.Ok);
         Assert.Equal("Imported 2 ledgers, 2 vouchers, 2 groups (2 skipped).", outcome.Message);
@@ -71,7 +61,7 @@ public sealed class TallyImportTests : TempCompanyData
     {
         var vm = NewBooks();
 
-        var outcome = Import(vm, "<ENVELOPE><TALLYMESSAGE>");
+        var outcome = ImportTally(vm, "<ENVELOPE><TALLYMESSAGE>");
 
         Assert.False(outcome.Ok);
         Assert.StartsWith("Could not parse Tally XML", outcome.Message);

@@ -37,6 +37,22 @@ public abstract class TempCompanyData : IDisposable
     protected static AccountingViewModel NewBooks(ApiClient? api = null) => new(api ?? UnreachableApi());
 
     /// <summary>
+    /// The active company's store, opened as the view-model opens it, for what only a sync or an
+    /// import would otherwise bring in.
+    /// </summary>
+    protected static LocalStore ActiveStore() => new(new CompanyRegistry().ActiveDbPath);
+
+    /// <summary>
+    /// Imports a Tally export written to this test's data folder, as the Import button does.
+    /// </summary>
+    protected ImportOutcome ImportTally(AccountingViewModel vm, string xml)
+    {
+        var path = Path.Combine(_dir, "export.xml");
+        File.WriteAllText(path, xml);
+        return vm.ImportTallyXml(path);
+    }
+
+    /// <summary>
     /// Types entry lines into the voucher grid as a user does, a new row for each after the first.
     /// </summary>
     protected static void TypeLines(AccountingViewModel vm, params (string Ledger, double Debit, double Credit)[] lines)
