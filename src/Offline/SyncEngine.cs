@@ -79,6 +79,7 @@ public sealed class SyncEngine
                         && rec.TryGetProperty("voucher_no", out var vno) && vno.ValueKind == JsonValueKind.String)
                         voucherNo = vno.GetString()!;
 
+                    var linesPosted = true;
                     foreach (var e in lines)
                     {
                         try
@@ -90,8 +91,10 @@ public sealed class SyncEngine
                                 narration = e.Narration, bill_ref = e.BillRef
                             });
                         }
-                        catch { /* best-effort per line */ }
+                        catch { linesPosted = false; }
                     }
+                    // A voucher with a line the cloud did not take stays unsynced for the next sync.
+                    if (!linesPosted) continue;
                     _store.MarkSynced("vouchers", lid, RemoteId(vresp));
                     pv++;
                 }

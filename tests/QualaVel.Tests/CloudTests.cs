@@ -1,6 +1,7 @@
 using System.Text.Json;
 using FiniteSuite.Core;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace QualaVel.Tests;
 
@@ -122,6 +123,34 @@ public sealed class CloudTests(CloudStubHost cloud) : TempCompanyData, IClassFix
 
         Assert.Equal(0, vm.Pending);
         Assert.Equal("1 receipt(s) awaiting sync", vm.PosPendingText);
+    }
+
+    [Fact]
+    public async Task SyncKeepsAVoucherWhoseLinesTheCloudRefusedQueued()
+    {
+        var refuseLines = true;
+        await using var app = CloudStub.Server.Create(["--urls", "http://127.0.0.1:0"]);
+        app.Use(async (ctx, next) =>
+        {
+            if (refuseLines && ctx.Request.Path == "/api/records/voucher_entries")
+                await Results.Json(new { error = "Try again later." }, statusCode: 503).ExecuteAsync(ctx);
+            else await next();
+        });
+        await app.StartAsync();
+        var api = new ApiClient(new("QualaVel", app.Urls.First()));
+        await SignIn(api);
+        var vm = NewBooks(api);
+        EnterVoucher(vm, "Receipt", DateTime.Today, ("Cash", 300, 0), ("Sales", 0, 300));
+
+        await vm.SyncNowAsync();
+
+        Assert.Equal("Local", Assert.Single(vm.DayBookRows).SyncLabel);
+
+        refuseLines = false;
+        await vm.SyncNowAsync();
+
+        Assert.Equal("Synced", Assert.Single(vm.DayBookRows).SyncLabel);
+        Assert.Equal(2, (await Records(api, "voucher_entries")).Count);
     }
 
     [Fact]
