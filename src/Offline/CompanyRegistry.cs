@@ -25,6 +25,7 @@ public sealed class CompanyRegistry
     private readonly string _registryPath;
     private readonly string _legacyDb;
     private State _state;
+    private bool _registryUnreadable;
 
     /// <summary>
     /// Order matters: the folder must exist before Load or Save touch the registry file, and
@@ -44,16 +45,17 @@ public sealed class CompanyRegistry
     private State Load()
     {
         // A missing, unreadable or malformed registry yields an empty state, which EnsureSeed then
-        // fills.
+        // fills; a registry file that exists but can't be read is left on disk, never saved over.
         try { if (File.Exists(_registryPath)) return JsonSerializer.Deserialize<State>(File.ReadAllText(_registryPath)) ?? new State(); }
-        catch { }
+        catch { _registryUnreadable = true; }
         return new State();
     }
 
     /// <summary>
-    /// Write failures are ignored, so the in-memory state still holds for this session.
+    /// Write failures are ignored, and an unreadable registry is not written, so the in-memory
+    /// state still holds for this session.
     /// </summary>
-    private void Save() { try { File.WriteAllText(_registryPath, JsonSerializer.Serialize(_state, new JsonSerializerOptions { WriteIndented = true })); } catch { } }
+    private void Save() { if (_registryUnreadable) return; try { File.WriteAllText(_registryPath, JsonSerializer.Serialize(_state, new JsonSerializerOptions { WriteIndented = true })); } catch { } }
 
     // First launch: if there's a pre-existing single-company db, adopt it as the
     // first company; otherwise create a blank one so every install has one.

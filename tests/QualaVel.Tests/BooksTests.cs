@@ -26,6 +26,21 @@ public sealed class BooksTests : TempCompanyData
     }
 
     [Fact]
+    public void RegistryThatCannotBeReadIsNotSavedOver()
+    {
+        var vm = NewBooks();
+        vm.NewCompanyName = "Branch Office";
+        vm.CreateCompanyCommand.Execute(null);
+        var registry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SeldaNo", "erp", "companies.json");
+        var damaged = File.ReadAllText(registry).TrimEnd()[..^1];
+        File.WriteAllText(registry, damaged);
+
+        NewBooks();
+
+        Assert.Equal(damaged, File.ReadAllText(registry));
+    }
+
+    [Fact]
     public void SavedLedgerShowsInListAndTrialBalance()
     {
         var vm = NewBooks();
