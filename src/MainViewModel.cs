@@ -202,6 +202,8 @@ public sealed class MainViewModel : ObservableObject
         try
         {
             var obj = await _api.GetJsonAsync($"/api/records/{nav.Module}");
+            // A load overtaken by a newer module choice drops its answer.
+            if (nav != SelectedModule) return;
             var arr = ExtractArray(obj);
             // Clone detaches each value from the parsed document, so the stored records stay
             // usable after the response is gone.
@@ -213,9 +215,9 @@ public sealed class MainViewModel : ObservableObject
             // Every reload, including the 20-second timer tick, clears the selection, so edit and
             // delete need a fresh pick afterwards.
             SelectedRowIndex = -1;
-            // Grid rows come from every element of arr, while SelectedRaw reads the grid row index
-            // as an index into _raw (objects only).
-            Rows = BuildTable(arr).DefaultView;
+            // Grid rows come from the same object elements as _raw, so SelectedRaw can read the
+            // grid row index as an index into _raw.
+            Rows = BuildTable(arr.Where(r => r.ValueKind == JsonValueKind.Object).ToList()).DefaultView;
             // The count is taken from arr, so it includes elements that are not objects.
             Status = $"{arr.Count} record(s)";
         }
@@ -227,12 +229,14 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (ApiException ae)
         {
+            if (nav != SelectedModule) return;
             Error = $"Could not load {nav.Label}: {ae.Message}";
             Rows = null;
             Status = "";
         }
         catch (Exception e)
         {
+            if (nav != SelectedModule) return;
             Error = e.Message;
             Rows = null;
             Status = "";
