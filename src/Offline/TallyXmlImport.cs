@@ -89,8 +89,12 @@ public static class TallyXmlImport
 
                 // Ensure referenced ledgers exist (some vouchers reference
                 // ledgers the master export didn't carry).
-                foreach (var ln in lines.Select(x => x.Ledger).Distinct(StringComparer.OrdinalIgnoreCase))
-                    if (!knownLedgers.Contains(ln)) { store.UpsertLedger(ln, "Current Assets", 0, "Dr", "", ""); knownLedgers.Add(ln); }
+                try
+                {
+                    foreach (var ln in lines.Select(x => x.Ledger).Distinct(StringComparer.OrdinalIgnoreCase))
+                        if (!knownLedgers.Contains(ln)) { store.UpsertLedger(ln, "Current Assets", 0, "Dr", "", ""); knownLedgers.Add(ln); }
+                }
+                catch (Exception ex) { skipped++; errors.Add($"Voucher {vno}: {ex.Message}"); continue; }
 
                 var dr = lines.Sum(x => x.Debit); var cr = lines.Sum(x => x.Credit);
                 if (Math.Round(dr - cr, 2) != 0)
@@ -100,7 +104,8 @@ public static class TallyXmlImport
                     {
                         if (diff > 0) lines.Add(new EntryDraft { Ledger = "Suspense A/c", Credit = diff });
                         else lines.Add(new EntryDraft { Ledger = "Suspense A/c", Debit = -diff });
-                        if (!knownLedgers.Contains("Suspense A/c")) { store.UpsertLedger("Suspense A/c", "Current Liabilities", 0, "Cr", "", ""); knownLedgers.Add("Suspense A/c"); }
+                        try { if (!knownLedgers.Contains("Suspense A/c")) { store.UpsertLedger("Suspense A/c", "Current Liabilities", 0, "Cr", "", ""); knownLedgers.Add("Suspense A/c"); } }
+                        catch (Exception ex) { skipped++; errors.Add($"Voucher {vno}: {ex.Message}"); continue; }
                     }
                     else { skipped++; errors.Add($"Voucher {vno}: unbalanced (Dr {dr:0.00} / Cr {cr:0.00}) — skipped"); continue; }
                 }
