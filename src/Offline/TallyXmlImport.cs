@@ -51,7 +51,7 @@ public static class TallyXmlImport
                 var gstin = Child(led, "PARTYGSTIN") ?? Child(led, "GSTIN") ?? "";
                 try
                 {
-                    store.UpsertLedger(name, parent, Math.Abs(opening), opening < 0 ? "Cr" : "Dr", gstin, "");
+                    store.UpsertLedger(name, parent, Math.Abs(opening), opening > 0 ? "Cr" : "Dr", gstin, "");
                     knownLedgers.Add(name);
                     l++;
                 }

@@ -7,8 +7,8 @@ public sealed class TallyImportTests : TempCompanyData
         <TALLYMESSAGE>
           <GROUP NAME="Retail Debtors"><PARENT>Sundry Debtors</PARENT></GROUP>
           <GROUP NAME="Trade Creditors"><PARENT>Sundry Creditors</PARENT></GROUP>
-          <LEDGER NAME="Ravi Stores"><PARENT>Retail Debtors</PARENT><OPENINGBALANCE>1,500.00</OPENINGBALANCE></LEDGER>
-          <LEDGER NAME="Metro Supplies"><PARENT>Trade Creditors</PARENT><OPENINGBALANCE>-2000</OPENINGBALANCE><PARTYGSTIN>27AAAAA0000A1Z5</PARTYGSTIN></LEDGER>
+          <LEDGER NAME="Ravi Stores"><PARENT>Retail Debtors</PARENT><OPENINGBALANCE>-1,500.00</OPENINGBALANCE></LEDGER>
+          <LEDGER NAME="Metro Supplies"><PARENT>Trade Creditors</PARENT><OPENINGBALANCE>2000</OPENINGBALANCE><PARTYGSTIN>27AAAAA0000A1Z5</PARTYGSTIN></LEDGER>
           <LEDGER NAME="Cash"><PARENT>Cash-in-Hand</PARENT></LEDGER>
         </TALLYMESSAGE>
         <TALLYMESSAGE>
